@@ -25,10 +25,8 @@ namespace CalvoTia.WebTej {
 
     protected override void OnInit (EventArgs ev)
       {
-      string s = UniqueID;
-      s = s.Replace (new String (':', 1), "_");
-      id = s;
-      DqId = dq (s);
+      id = UniqueID.Replace (":", "_");
+      DqId = dq (id);
       TejName = id;
       DqTejName = dq (TejName);
       HdnName = "hdn_" + id;
