@@ -705,11 +705,9 @@ namespace CalvoTia.WebTej {
       if (readOnly && LicenseMsg.Length > 0)
         PropData = "{\\rtf1 \\b "+ LicenseMsg + "\\b0}";
       else
-        PropData = PropData.Replace (new String ('"', 1), "\\'22");
-      char[] chv = new char[] {'\r', '\n'};
-      PropData = PropData.Replace (new String (chv, 0, 2), "\\sscrlf ");
-      chv = new char[] {'\n'};
-      PropData = PropData.Replace (new String (chv, 0, 1), "\\sslf ");
+        PropData = PropData.Replace ("\"", "\\'22");
+      PropData = PropData.Replace ("\r\n", "\\sscrlf ");
+      PropData = PropData.Replace ("\n", "\\sslf ");
       WritePropParam (output, "Data", PropData);
       WritePropParam (output, "InWeb", true);
       RenderEndTag (output);
